@@ -1071,7 +1071,7 @@ namespace CosmosScanner
             }
 
             long rest = Math.Max(0, node.SizeBytes - containedSum);
-            if (rest >= Math.Max(10L * 1024 * 1024, threshold / 4))
+            if (node.IsDirectory && rest >= Math.Max(10L * 1024 * 1024, threshold / 4))
             {
                 DiskNode other = new DiskNode
                 {

@@ -99,6 +99,7 @@ namespace CosmosScanner.Tests
 
                 DiskNode system = smart.Children.Single(c => c.Category == NodeCategory.SystemHub);
                 Assert.Equal(new[] { "pagefile.sys", "Windows" }, system.Children.Select(c => c.Name));
+                Assert.Empty(system.Children[0].Children);
 
                 DiskNode users = smart.Children.Single(c => c.Category == NodeCategory.UserHub);
                 Assert.Equal("Alice", users.Children.Single().Name);
