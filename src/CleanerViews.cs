@@ -201,7 +201,7 @@ namespace CosmosScanner
             long total = 0;
             try
             {
-                foreach (var f in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
+                foreach (var f in Directory.EnumerateFiles(dir, "*", new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = 0, IgnoreInaccessible = true }))
                 {
                     try { total += new FileInfo(f).Length; } catch { }
                 }

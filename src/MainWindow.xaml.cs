@@ -991,7 +991,7 @@ namespace CosmosScanner
                                 SizeFormatter.FormatSignedDelta(scanned.DeltaBytes));
                         }
 
-                        _statusTb.Text = string.Format("Готово за {0:0.1} сек • {1} ({2:N0} файлов){3}",
+                        _statusTb.Text = string.Format("Готово за {0:0.0} сек • {1} ({2:N0} файлов){3}",
                             sw.Elapsed.TotalSeconds,
                             SizeFormatter.Format(scanned.SizeBytes),
                             scanned.FileCount,

@@ -167,6 +167,15 @@ namespace CosmosScanner.Tests
                 t.File("c/later.bin", 1 * MB);
                 engine.RescanSubtreeIncremental(root, Path.Combine(Path.GetTempPath(), "elsewhere"), CancellationToken.None);
                 Assert.Equal(6 * MB, root.SizeBytes);
+
+                // Прерванное пересканирование оставляет папку и её предков как были
+                CancellationTokenSource cts = new CancellationTokenSource();
+                cts.Cancel();
+                engine.RescanSubtreeIncremental(root, t.PathOf("a"), cts.Token);
+                Assert.Equal(5 * MB, a.SizeBytes);
+                Assert.Equal(6 * MB, root.SizeBytes);
+                Assert.Equal(4, root.FolderCount);
+                Assert.Equal("fresh", a.Children.Single().Children.Single().Name);
             }
         }
     }

@@ -127,7 +127,9 @@ namespace CosmosScanner
                     return "dir:" + node.FullPath;
                 string ext = Path.GetExtension(node.FullPath);
                 if (string.Equals(ext, ".exe", StringComparison.OrdinalIgnoreCase)
-                    || string.Equals(ext, ".ico", StringComparison.OrdinalIgnoreCase))
+                    || string.Equals(ext, ".ico", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(ext, ".lnk", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(ext, ".url", StringComparison.OrdinalIgnoreCase))
                     return "file:" + node.FullPath;
                 return "ext:" + (ext ?? "none");
             }
@@ -143,6 +145,8 @@ namespace CosmosScanner
                 var exes = Directory.GetFiles(folderPath, "*.exe", SearchOption.TopDirectoryOnly);
                 string best = PickBestExe(exes);
                 if (best != null) return best;
+                // If nothing passed filter anywhere, fall back to any exe
+                string fallback = exes.FirstOrDefault();
 
                 // One level deeper: first 12 subfolders
                 var subDirs = Directory.GetDirectories(folderPath);
@@ -153,9 +157,11 @@ namespace CosmosScanner
                         var subExes = Directory.GetFiles(sub, "*.exe", SearchOption.TopDirectoryOnly);
                         best = PickBestExe(subExes);
                         if (best != null) return best;
+                        fallback = fallback ?? subExes.FirstOrDefault();
                     }
                     catch { }
                 }
+                return fallback;
             }
             catch { }
             return null;
@@ -182,8 +188,7 @@ namespace CosmosScanner
                 }
                 catch { }
             }
-            // If nothing passed filter, fall back to any exe
-            return best ?? exes[0];
+            return best;
         }
 
         // ── Icon extraction ───────────────────────────────────────────────────

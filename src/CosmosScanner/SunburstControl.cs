@@ -322,9 +322,14 @@ namespace CosmosScanner
                 else
                 {
                     _tooltip.IsOpen = false;
-                    double dist = Math.Sqrt(Math.Pow(pos.X - _center.X, 2) + Math.Pow(pos.Y - _center.Y, 2));
-                    Cursor = (dist <= _coreRadius && _currentRoot != null && _currentRoot.Parent != null) ? Cursors.Hand : Cursors.Arrow;
                 }
+            }
+
+            // Курсор над сердцевиной зависит от позиции, а не только от смены сектора под мышью
+            if (found == null)
+            {
+                double dist = Math.Sqrt(Math.Pow(pos.X - _center.X, 2) + Math.Pow(pos.Y - _center.Y, 2));
+                Cursor = (dist <= _coreRadius && _currentRoot != null && _currentRoot.Parent != null) ? Cursors.Hand : Cursors.Arrow;
             }
         }
 

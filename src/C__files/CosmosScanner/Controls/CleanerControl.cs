@@ -261,6 +261,7 @@ namespace CosmosScanner
 
             _cleanBtn.IsEnabled = false;
             _refreshBtn.IsEnabled = false;
+            _listPanel.IsEnabled = false;
             _summaryTb.Text = "Выполняется очистка...";
 
             var snapshotItems = _items;
@@ -273,6 +274,7 @@ namespace CosmosScanner
                 this.Dispatcher.BeginInvoke(new Action(() => {
                     _items = updated;
                     _refreshBtn.IsEnabled = true;
+                    _listPanel.IsEnabled = true;
                     RenderItems();
                     UpdateSummary();
                     MessageBox.Show($"Очистка завершена!\nРеально освобождено: {SizeFormatter.Format(freed)}", "Rennedex Scanner", MessageBoxButton.OK, MessageBoxImage.Information);
