@@ -43,10 +43,8 @@ namespace CosmosScanner
             _timer.Interval = TimeSpan.FromMilliseconds(33);
             _timer.Tick += OnTick;
 
-            Loaded += (_, _) => { if (_animationsEnabled) _timer.Start(); };
-            Unloaded += (_, _) => _timer.Stop();
-
-            ThemeManager.ThemeChanged += () => InvalidateVisual();
+            Loaded += (_, _) => { ThemeManager.ThemeChanged += InvalidateVisual; InvalidateVisual(); if (_animationsEnabled) _timer.Start(); };
+            Unloaded += (_, _) => { ThemeManager.ThemeChanged -= InvalidateVisual; _timer.Stop(); };
         }
 
         public void SetAnimationEnabled(bool enabled)

@@ -106,11 +106,14 @@ namespace CosmosScanner
             _pulseTimer.Interval = TimeSpan.FromMilliseconds(35);
             _pulseTimer.Tick += OnPulseTick;
 
-            Loaded += (s, e) => { if (_animationsEnabled) _pulseTimer.Start(); };
-            Unloaded += (s, e) => _pulseTimer.Stop();
-
             // Тема меняется — карточки перерисовываются сразу
-            ThemeManager.ThemeChanged += () => RebuildLayout(false);
+            Loaded += (s, e) => { ThemeManager.ThemeChanged += OnThemeChanged; OnThemeChanged(); if (_animationsEnabled) _pulseTimer.Start(); };
+            Unloaded += (s, e) => { ThemeManager.ThemeChanged -= OnThemeChanged; _pulseTimer.Stop(); };
+        }
+
+        private void OnThemeChanged()
+        {
+            RebuildLayout(false);
         }
 
         

@@ -63,7 +63,8 @@ namespace CosmosScanner
             Grid.SetRow(scroll, 1);
             this.Children.Add(scroll);
 
-            ThemeManager.ThemeChanged += ApplyTheme;
+            Loaded += (s, e) => { ThemeManager.ThemeChanged += ApplyTheme; ApplyTheme(); };
+            Unloaded += (s, e) => ThemeManager.ThemeChanged -= ApplyTheme;
             ApplyTheme();
         }
 

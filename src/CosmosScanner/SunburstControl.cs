@@ -62,16 +62,22 @@ namespace CosmosScanner
 
             Loaded += (s, e) =>
             {
+                ThemeManager.ThemeChanged += OnThemeChanged;
+                OnThemeChanged();
                 if (_animationsEnabled)
                     _animTimer.Start();
             };
-            Unloaded += (s, e) => _animTimer.Stop();
-
-            ThemeManager.ThemeChanged += () =>
+            Unloaded += (s, e) =>
             {
-                RebuildSlices();
-                InvalidateVisual();
+                ThemeManager.ThemeChanged -= OnThemeChanged;
+                _animTimer.Stop();
             };
+        }
+
+        private void OnThemeChanged()
+        {
+            RebuildSlices();
+            InvalidateVisual();
         }
 
         public void SetAnimationEnabled(bool enabled)

@@ -98,7 +98,8 @@ namespace CosmosScanner
             Grid.SetRow(scroller, 1);
             Children.Add(scroller);
 
-            ThemeManager.ThemeChanged += ApplyTheme;
+            Loaded += (s, e) => { ThemeManager.ThemeChanged += ApplyTheme; ApplyTheme(); };
+            Unloaded += (s, e) => ThemeManager.ThemeChanged -= ApplyTheme;
             ApplyTheme();
         }
 
